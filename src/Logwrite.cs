@@ -21,7 +21,7 @@ namespace GarbeNia.Services
         
         public static StringBuilder LogString { get; set; } = new StringBuilder();
 
-        public static List<string> InternMessageList { get; set; }
+        public static List<string> InternMessageList { get; set; } = new List<string>();
 
         public static void Debug(String msg)
         {

@@ -544,7 +544,7 @@ namespace GarbeNia
             {
                 using (HttpClient httpClient = new HttpClient())
                 //Erstelle HttpRequestMessage und POST Request
-                using (HttpRequestMessage request = new(new HttpMethod(method: "POST"), requestUri: @"https://api.brasadex.com/v1/getLabel"))
+                using (HttpRequestMessage request = new(new HttpMethod(method: "POST"), requestUri: Environment.GetEnvironmentVariable("BRASADEX_API_URL") ?? @"https://api.brasadex.com/v1/getLabel"))
                 {
                     //API-Key initialisieren
                     if (string.IsNullOrEmpty(options.ApiKey))
@@ -719,7 +719,7 @@ namespace GarbeNia
                 GemBox.Pdf.ComponentInfo.SetLicense("FREE-LIMITED-KEY");
 
                 //dateiname
-                string filePath = path + pdfFile;
+                string filePath = Path.Combine(path, pdfFile.TrimStart('\\'));
 
                 //warten wegen Latenz API
                 if (!WaitForFileCreation(filePath, 50000))

@@ -22,7 +22,7 @@ namespace GarbeNia.Services
 
             try
             {
-                string path = RootPath + $"\\GarbeNia.konfig.json";
+                string path = Path.Combine(RootPath, "GarbeNia.konfig.json");
                 if (!File.Exists(path))
                 {
                     LastError = "Konfig Datei nicht gefunden!";
@@ -60,7 +60,7 @@ namespace GarbeNia.Services
 
             try
             {
-                string path = RootPath + $"\\GarbeNia.konfig.json";
+                string path = Path.Combine(RootPath, "GarbeNia.konfig.json");
 
                 Konfig konfig = new Konfig();
                 konfig.Drucker = drucker;
