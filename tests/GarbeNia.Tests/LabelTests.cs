@@ -10,33 +10,22 @@ using Xunit;
 
 namespace GarbeNia.Tests
 {
-    public sealed class BrasaDexFixture : IDisposable
+    public sealed class BrasaDexFixture : StandIn
     {
         public const string ApiKey = "test-key-4711";
 
-        public StandIn Api { get; } = new StandIn("BrasaDexApi", ApiKey);
-
-        public string Url => $"http://127.0.0.1:{Api.Port}/v1/getLabel";
-
-        public BrasaDexFixture()
+        public BrasaDexFixture() : base("BrasaDexApi", ApiKey)
         {
-            Environment.SetEnvironmentVariable("BRASADEX_API_URL", Url);
-        }
-
-        public void Dispose()
-        {
-            Api.Dispose();
+            Environment.SetEnvironmentVariable("BRASADEX_API_URL", $"http://127.0.0.1:{Port}/v1/getLabel");
         }
     }
 
     public class LabelTests : IClassFixture<BrasaDexFixture>
     {
-        private readonly BrasaDexFixture fixture;
-
-        public LabelTests(BrasaDexFixture fixture)
+        // der Stand-in läuft, BRASADEX_API_URL zeigt auf ihn
+        public LabelTests(BrasaDexFixture api)
         {
             TestUmgebung.Bereit();
-            this.fixture = fixture;
             GemBox.Pdf.ComponentInfo.SetLicense("FREE-LIMITED-KEY");
         }
 

@@ -77,6 +77,22 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public void Logwrite_FehlgeschlagenesSchreiben_LandetInDerInternenListe()
+        {
+            string pfad = Logwrite.Pfad;
+            try
+            {
+                Logwrite.Pfad = Path.Combine(TestUmgebung.AppData, "fehlt", "log");
+                Logwrite.Error("nicht schreibbar");
+                Assert.Contains(Logwrite.InternMessageList, m => m.Contains("DirectoryNotFoundException"));
+            }
+            finally
+            {
+                Logwrite.Pfad = pfad;
+            }
+        }
+
+        [Fact]
         public void ErrorForm_ZeigtFehlerdatei_UndNeueZeilen()
         {
             File.WriteAllLines(Program.ErrorLogFile, new[] { "erster Fehler", "zweiter Fehler" });

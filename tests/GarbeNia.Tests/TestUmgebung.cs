@@ -70,7 +70,7 @@ namespace GarbeNia.Tests
     /// <summary>
     /// Startet einen Stand-in aus stubs/ (net10.0, mit dotnet) und wartet auf seine Bereitschaftszeile
     /// </summary>
-    public sealed class StandIn : IDisposable
+    public class StandIn : IDisposable
     {
         private readonly Process process;
 

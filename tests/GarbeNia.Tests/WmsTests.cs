@@ -5,13 +5,10 @@ using Xunit;
 
 namespace GarbeNia.Tests
 {
-    public sealed class JtlSqlFixture : IDisposable
+    public sealed class JtlSqlFixture : StandIn
     {
-        public StandIn Server { get; } = new StandIn("JtlSqlServer", "jtl", "Wawi-Pass", "seed.sql");
-
-        public void Dispose()
+        public JtlSqlFixture() : base("JtlSqlServer", "jtl", "Wawi-Pass", "seed.sql")
         {
-            Server.Dispose();
         }
     }
 
@@ -30,7 +27,7 @@ namespace GarbeNia.Tests
             return new Options
             {
                 UseWmsVersion = "true",
-                JtlServer = $"127.0.0.1,{fixture.Server.Port}",
+                JtlServer = $"127.0.0.1,{fixture.Port}",
                 JtlDatabase = "eazybusiness",
                 JtlDatabaseUser = "jtl",
                 JtlDatabasePass = password,
