@@ -21,13 +21,10 @@ namespace GarbeNia.Tests
             Assert.Equal("A;B=C", options.Products);
             Assert.True(options.Help);
 
-            var output = new StringWriter();
-            System.Console.SetOut(output);
-            CommandLineManager.DisplayHelp<Options>();
-            System.Console.SetOut(new StreamWriter(System.Console.OpenStandardOutput()) { AutoFlush = true });
+            string output = TestUmgebung.KonsolenAusgabe(CommandLineManager.DisplayHelp<Options>);
             foreach (var property in typeof(Options).GetProperties())
             {
-                Assert.Contains("--" + property.Name, output.ToString());
+                Assert.Contains("--" + property.Name, output);
             }
         }
 

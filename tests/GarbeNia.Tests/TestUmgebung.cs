@@ -57,6 +57,22 @@ namespace GarbeNia.Tests
             return dir;
         }
 
+        // Konsolenausgabe einer Aktion mitschreiben
+        public static string KonsolenAusgabe(Action action)
+        {
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            }
+            return output.ToString();
+        }
+
         public static int FreierPort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using GarbeNia.Models;
 using Xunit;
 
@@ -36,21 +34,6 @@ namespace GarbeNia.Tests
             };
         }
 
-        private static string Ausgabe(Func<string> action, out string printer)
-        {
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                printer = action();
-            }
-            finally
-            {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
-            }
-            return output.ToString();
-        }
-
         [Fact]
         public void GetPrinterFromWMS_LiefertDruckerDerWorkstation()
         {
@@ -71,7 +54,8 @@ namespace GarbeNia.Tests
         [InlineData("Wawi-Pass", "eins", "UserId ist fehlerhaft")]
         public void GetPrinterFromWMS_UnvollstaendigeOptionen(string password, string userId, string message)
         {
-            string output = Ausgabe(() => Program.GetPrinterFromWMS(Workflow("LAGER-PC1", userId, password)), out string printer);
+            string printer = null;
+            string output = TestUmgebung.KonsolenAusgabe(() => printer = Program.GetPrinterFromWMS(Workflow("LAGER-PC1", userId, password)));
 
             Assert.Equal("", printer);
             Assert.Contains(message, output);
