@@ -29,7 +29,7 @@ namespace GarbeNia.Services
             {
                 lock (_syncObject) 
                 {
-                    using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd/MM/yyyy")) + ".txt"))
+                    using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy")) + ".txt"))
                     {
                         Logwrite.Log(msg, "Debug", txtWriter);
                     }
@@ -37,7 +37,7 @@ namespace GarbeNia.Services
             }
             catch (Exception ex)
             {
-                InternMessageList.Add(ex.ToString());                
+                lock (_syncObject) InternMessageList.Add(ex.ToString());                
             }
         }
 
@@ -47,7 +47,7 @@ namespace GarbeNia.Services
             {
                 lock (_syncObject)
                 {
-                    using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd/MM/yyyy")) + ".txt"))
+                    using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy")) + ".txt"))
                     {
                         Logwrite.Log(msg, "Error", txtWriter);
                     }
@@ -55,7 +55,7 @@ namespace GarbeNia.Services
             }
             catch (Exception ex)
             {
-                InternMessageList.Add(ex.ToString());
+                lock (_syncObject) InternMessageList.Add(ex.ToString());
             }
         }
 
@@ -65,7 +65,7 @@ namespace GarbeNia.Services
             {
                 lock (_syncObject) 
                 {
-                    using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd/MM/yyyy")) + ".txt"))
+                    using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy")) + ".txt"))
                     {
                         Logwrite.Log(ex.ToString(), "Exception", txtWriter);
                     }
@@ -73,7 +73,7 @@ namespace GarbeNia.Services
             }
             catch (Exception)
             {
-                InternMessageList.Add(ex.ToString());
+                lock (_syncObject) InternMessageList.Add(ex.ToString());
             }
         }
 
@@ -85,7 +85,7 @@ namespace GarbeNia.Services
                 {
                     lock (_syncObject)
                     {
-                        using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd/MM/yyyy")) + ".txt"))
+                        using (StreamWriter txtWriter = File.AppendText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy")) + ".txt"))
                         {
                             Logwrite.Log(msg, "Trace", txtWriter);
                         }
@@ -94,7 +94,7 @@ namespace GarbeNia.Services
                 catch (Exception ex)
                 {
 
-                    InternMessageList.Add(ex.ToString());
+                    lock (_syncObject) InternMessageList.Add(ex.ToString());
                 }
             }
         }

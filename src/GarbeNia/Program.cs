@@ -246,13 +246,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Setzt ein Argument mit Leerzeichen in Anführungszeichen.
+        /// Setzt ein leeres Argument oder eines mit Leerzeichen in Anführungszeichen (Backslashes am Ende verdoppelt).
         /// </summary>
         /// <param name="arg"></param>
         /// <returns></returns>
         private static string QuoteIfNeeded(string arg)
         {
-            return arg.Contains(' ') ? $"\"{arg}\"" : arg;
+            return arg.Length == 0 || arg.Contains(' ') ? $"\"{Regex.Replace(arg, @"\\+$", "$0$0")}\"" : arg;
         }
 
         static void Main(string[] args)
@@ -509,8 +509,11 @@ namespace GarbeNia
         /// <param name="args"></param>
         private static void LogDebuggingInfo(string[] args)
         {
-            foreach (string arg in args)
+            foreach (string argument in args)
             {
+                //Zugangsdaten (API-Schlüssel, Datenbankpasswort) nicht im Klartext anzeigen oder loggen
+                string arg = Regex.Replace(argument, @"^(--(ApiKey|JtlDatabasePass)=).+$", "$1***", RegexOptions.IgnoreCase);
+
                 // Anzeige im Console-Prompt
                 Console.WriteLine(arg);
 
@@ -747,7 +750,7 @@ namespace GarbeNia
                             if (!Directory.Exists(directory) || !new DirectoryInfo(directory).Attributes.HasFlag(FileAttributes.Directory))
                             {
                                 Logwrite.Error($"Ausgabeverzeichnis existiert nicht oder ist nicht beschreibbar: {directory}");
-                                return;
+                                throw new DirectoryNotFoundException($"Ausgabeverzeichnis existiert nicht: {directory}");
                             }
 
                             //speichern
@@ -813,7 +816,7 @@ namespace GarbeNia
                 if (!System.IO.File.Exists(invoiceFilePath))
                 {
                     Logwrite.Error($"Rechnungsdatei existiert nicht: {invoiceFilePath}");
-                    return;
+                    throw new FileNotFoundException($"Rechnungsdatei existiert nicht: {invoiceFilePath}");
                 }
 
                 if (!System.IO.File.Exists(labelFilePath))
@@ -827,7 +830,7 @@ namespace GarbeNia
                 if (!Directory.Exists(directory) || !new DirectoryInfo(directory).Attributes.HasFlag(FileAttributes.Directory))
                 {
                     Logwrite.Error($"Ausgabeverzeichnis existiert nicht oder ist nicht beschreibbar: {directory}");
-                    return;
+                    throw new DirectoryNotFoundException($"Ausgabeverzeichnis existiert nicht: {directory}");
                 }
 
                 //Free Space?
@@ -874,6 +877,7 @@ namespace GarbeNia
             {
                 Logwrite.Error($"Fehler beim Zusammenführen von PDFs. Rechnung: {invoiceFilePath}, Etikett: {labelFilePath}, Zusammengeführt: {mergedFilePath}");
                 Logwrite.Error(ex);
+                throw;
             }
         }
 
@@ -898,7 +902,7 @@ namespace GarbeNia
                         DateTime myDate = file.LastWriteTime;
 
                         //Wenn die Datei mindestens iTage alt ist, dann löschen wir sie:
-                        if (Convert.ToInt32((DateTime.Now - myDate).TotalDays) >= iTage)
+                        if ((DateTime.Now - myDate).TotalDays >= iTage)
                         {
                             file.Delete();
                         }

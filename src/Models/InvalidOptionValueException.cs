@@ -7,10 +7,16 @@ namespace GarbeNia.Models
     /// </summary>
     public class InvalidOptionValueException : Exception
     {
+        /// <summary>
+        /// Ob der Fehler aus den Startoptionen kommt (Hilfe sinnvoll)
+        /// </summary>
+        public bool ShowHelp { get; }
+
         /// <param name="message">Fehlertext</param>
         /// <param name="showHelp">Ob der Fehler aus den Startoptionen kommt (Hilfe sinnvoll)</param>
         public InvalidOptionValueException(string message, bool showHelp) : base(message)
         {
+            ShowHelp = showHelp;
         }
     }
 }

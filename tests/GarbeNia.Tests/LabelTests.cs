@@ -147,12 +147,13 @@ namespace GarbeNia.Tests
         public void GarbeNiaExe_WieVomWorkflowGestartet_SpeichertLabel()
         {
             string toPdf = Path.Combine(TestUmgebung.NeuerOrdner(), "label.pdf");
+            string appData = TestUmgebung.NeuerOrdner();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarbeNia.exe");
-            var psi = new ProcessStartInfo("mono", $"\"{exe}\" --ApiKey={BrasaDexFixture.ApiKey} --PostCode=55555 --Country=AT \"--CustName=Max Mustermann\" --Gender=Herr --CustB2B=false \"--Products=Lampe;Regal\" --ShowErrorLog=false --ToPDF={toPdf}")
+            var psi = new ProcessStartInfo("mono", $"\"{exe}\" --ApiKey={BrasaDexFixture.ApiKey} --PostCode=55555 --Country=AT \"--CustName=Max Mustermann\" --Gender=Herr --CustB2B=false \"--Products=Lampe;Regal\" --ShowErrorLog=false --JtlDatabasePass=Wawi-Pass --ToPDF={toPdf}")
             {
                 UseShellExecute = false
             };
-            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = TestUmgebung.NeuerOrdner();
+            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = appData;
             psi.EnvironmentVariables["LANG"] = "de_DE.UTF-8";
             using (Process.Start(psi))
             {
@@ -168,6 +169,15 @@ namespace GarbeNia.Tests
             Assert.Contains("Name: Max Mustermann", pdf);
             Assert.Contains("B2B: nein", pdf);
             Assert.Contains("Regal", pdf);
+
+            // Zugangsdaten stehen nicht im Log, weder im Klartext noch als Bytes
+            string log = File.ReadAllText(Path.Combine(appData, "Dortatix GmbH", "GarbeNia", "log", DateTime.Now.ToString("dd.MM.yyyy") + ".txt"));
+            Assert.Contains("Argument: --ApiKey=***", log);
+            foreach (string geheim in new[] { BrasaDexFixture.ApiKey, "Wawi-Pass" })
+            {
+                Assert.DoesNotContain(geheim, log);
+                Assert.DoesNotContain(BitConverter.ToString(Encoding.UTF8.GetBytes(geheim)), log);
+            }
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.IO;
 using GarbeNia.Models;
 using GarbeNia.Services;
@@ -86,6 +88,22 @@ namespace GarbeNia.Tests
             finally
             {
                 Logwrite.Pfad = pfad;
+            }
+        }
+
+        [Fact]
+        public void Logwrite_SchreibtAuchUnterFremderKulturInDieTagesdatei()
+        {
+            CultureInfo kultur = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                Logwrite.Debug("Eintrag unter en-US");
+                Assert.Contains("Eintrag unter en-US", File.ReadAllText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy") + ".txt")));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = kultur;
             }
         }
 

@@ -12,7 +12,7 @@ namespace GarbeNia.Services.SQLConnection
 
         private static string StrLastError { get; set; }
         
-        public static SqlConnectionStringBuilder _builder;
+        public SqlConnectionStringBuilder _builder;
 
         private static readonly object lockObject = new object();
 
@@ -262,7 +262,7 @@ namespace GarbeNia.Services.SQLConnection
                     try
                     {
                         command.CommandTimeout = 180;
-                        SqlDataReader rdr = command.ExecuteReader();
+                        command.ExecuteNonQuery();
                         connection.Close();
                         bIsSuccess = true;
                     }
@@ -314,7 +314,7 @@ namespace GarbeNia.Services.SQLConnection
                         command.Connection = connection;
                         command.CommandTimeout = 180;
 
-                        SqlDataReader rdr = command.ExecuteReader();
+                        command.ExecuteNonQuery();
                         connection.Close();
                         bIsSuccess = true;
                     }
@@ -364,7 +364,7 @@ namespace GarbeNia.Services.SQLConnection
                             command.CommandTimeout = 180;
 
                             object result = command.ExecuteScalar();
-                            if (result != null && Convert.ToInt32(result) == 1)
+                            if (result != null && result != DBNull.Value && Convert.ToInt32(result) == 1)
                             {
                                 bIsSuccess = true;
                             }

@@ -57,7 +57,7 @@ namespace GarbeNia.Services.SQLConnection
 
 
 
-            return $@"UPDATE [dbo].[tArtikel] SET cLagerAktiv = N'{EscapeSqlString(cLagerAktiv)}', cTopArtikel = N'{EscapeSqlString(cTopArtikel)}', kDefinition = {definition}, dMod = '{now}' WHERE kArtikel = {kArtikel};";
+            return $@"UPDATE [dbo].[tArtikel] SET cLagerAktiv = N'{EscapeSqlString(cLagerAktiv)}', cTopArtikel = N'{EscapeSqlString(cTopArtikel)}', kDefinition = {definition}, dMod = '{now:s}' WHERE kArtikel = {kArtikel};";
         }
 
         public static string GetAuftrag(string Auftragsnummer)
@@ -179,7 +179,7 @@ namespace GarbeNia.Services.SQLConnection
                         SELECT tBild.kBild, 1
                         FROM   dbo.tBild
                         WHERE  tBild.cHash = @pHash_1;
-                    END;
+                    END
                     ELSE
                     BEGIN
                         INSERT INTO dbo.tBild (cQuelle, bBild, nDateigroesse, nBreite, nHoehe, cHash, cChecksum, bVorschauBild,
@@ -321,7 +321,7 @@ namespace GarbeNia.Services.SQLConnection
 
         public static string GetWarehouseList(string CompanyId)
         {
-            if (CompanyId == null || CompanyId.Contains("0"))
+            if (CompanyId == null || CompanyId == "0")
             {
                 return "SELECT kWarenLager, cName FROM tWarenLager";
             }
@@ -385,7 +385,7 @@ namespace GarbeNia.Services.SQLConnection
             if (separateRabatt == true)
             {
                 separateRabattAnzahlAddition = "CASE WHEN tbestellpos.fRabatt > 0 THEN CONVERT(decimal(10,2),sum(tbestellpos.nAnzahl)) END AS RabattAnzahl, ";
-                separateRabattAddition = ",tbestellpos.fRabatt";
+                separateRabattAddition = ",tbestellpos.fRabatt ";
             }
 
             return "SELECT tbestellpos.cArtNr, CASE WHEN (SELECT DISTINCT TOP(1)(tArtikelBeschreibung.cName) FROM tArtikelBeschreibung WHERE tArtikelBeschreibung.kArtikel = tbestellpos.tArtikel_kArtikel AND tArtikelBeschreibung.kPlattform = 1) IS NULL THEN (tbestellpos.cString) ELSE (SELECT DISTINCT TOP(1)(tArtikelBeschreibung.cName) FROM tArtikelBeschreibung WHERE tArtikelBeschreibung.kArtikel = tbestellpos.tArtikel_kArtikel AND tArtikelBeschreibung.kPlattform = 1) END  AS ArtName, CONVERT(decimal(10,2),Min(tbestellpos.fMwSt)) as MwST, CONVERT(decimal(10,2),sum(tbestellpos.fVKNetto * tbestellpos.nAnzahl)) AS VKPreisNetto, CONVERT(decimal(10,2),sum(tbestellpos.fEKNetto * tbestellpos.nAnzahl)) AS EKPreisNetto, CONVERT(decimal(10,2),sum((tbestellpos.fRabatt * tbestellpos.fVKNetto * tbestellpos.nAnzahl)) / 100) AS Rabatt, " + separateRabattAnzahlAddition + "CONVERT(decimal(10,2),sum(tbestellpos.nAnzahl)) AS Anzahl, CONVERT(decimal(10,2),sum((tbestellpos.fVKNetto * tbestellpos.nAnzahl) - (tbestellpos.fEKNetto * tbestellpos.nAnzahl) - (tbestellpos.fRabatt * tbestellpos.fVKNetto * tbestellpos.nAnzahl)/100)) AS DB1 from tbestellpos join tBestellung ON tBestellung.kBestellung = tbestellpos.tBestellung_kBestellung WHERE(tBestellung.dErstellt >= CONVERT(DATETIME,'" + dtStart.ToString("dd.MM.yyyy") + "', 104) AND tBestellung.dErstellt <" +
@@ -456,7 +456,7 @@ namespace GarbeNia.Services.SQLConnection
             if (separateRabatt == true)
             {
                 separateRabattAnzahlAddition = "CASE WHEN tbestellpos.fRabatt > 0 THEN CONVERT(decimal(10,2),sum(tbestellpos.nAnzahl)) END AS RabattAnzahl, ";
-                separateRabattAddition = ",tbestellpos.fRabatt";
+                separateRabattAddition = ",tbestellpos.fRabatt ";
             }
 
             return "SELECT tbestellpos.cArtNr, CASE WHEN (SELECT DISTINCT TOP(1)(tArtikelBeschreibung.cName) FROM tArtikelBeschreibung WHERE tArtikelBeschreibung.kArtikel = tbestellpos.tArtikel_kArtikel AND tArtikelBeschreibung.kPlattform = 1) IS NULL " +
@@ -486,7 +486,7 @@ namespace GarbeNia.Services.SQLConnection
             if (separateRabatt == true)
             {
                 separateRabattAnzahlAddition = "CASE WHEN tbestellpos.fRabatt > 0 THEN CONVERT(decimal(10,2),sum(tbestellpos.nAnzahl)) END AS RabattAnzahl, ";
-                separateRabattAddition = ",tbestellpos.fRabatt";
+                separateRabattAddition = ",tbestellpos.fRabatt ";
             }
 
             return "select tbestellpos.cString AS ArtName, CONVERT(decimal(10,2),sum(tbestellpos.nAnzahl)) AS Anzahl, CONVERT(decimal(10,2),sum(tbestellpos.fVKNetto)) AS VKPreisNetto, CONVERT(decimal(10,2),sum(tbestellpos.fEKNetto)) AS EKPreisNetto, " + separateRabattAnzahlAddition + "CONVERT(decimal(10,2),sum((tbestellpos.fRabatt * tbestellpos.fVKNetto) / 100)) AS Rabatt" +
@@ -820,13 +820,13 @@ namespace GarbeNia.Services.SQLConnection
 
             " DECLARE @name NVARCHAR(255)" +
             " DECLARE @Anzahlung INT" +
-            " DECLARE @Betrag DECIMAL(6,2)" +
+            " DECLARE @Betrag DECIMAL(18,2)" +
             " DECLARE @ExternTransactionId NVARCHAR(255)" +
             " DECLARE @ZahlungsKey INT" +
             " DECLARE @kAuftrag INT" +
             " DECLARE @Benutzer INT" +
             " DECLARE @Zahlungsart INT" +
-            " SET @date = CONVERT(DATETIME, '" + date.ToString() + "', 104);" +
+            " SET @date = CONVERT(DATETIME, '" + date.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture) + "', 104);" +
 
             " SET @name ='" + EscapeSqlString(name) + "'" +
             " SET @Anzahlung =0" +
@@ -850,7 +850,7 @@ namespace GarbeNia.Services.SQLConnection
             " @nKeinExport, @cSKRManuell, @cExternalTransactionId, @nZuweisungstyp, @nZahlungstyp, @cZuweisungsinfo," +
             " @nZuweisungswertung, @kZahlung, @kZahlungsabgleichUmsatz, @kRechnung, @kBestellung, @kGutschrift," +
             " @kEingangsrechnung, @kBenutzer, @kZahlungsart);" +
-            "', N'@cName nvarchar(255),@nAnzahlung int,@fBetrag decimal(6,2),@dDatum datetime,@cHinweis nvarchar(2000)," +
+            "', N'@cName nvarchar(255),@nAnzahlung int,@fBetrag decimal(18,2),@dDatum datetime,@cHinweis nvarchar(2000)," +
             " @nKeinExport int,@cSKRManuell nvarchar(255),@cExternalTransactionId nvarchar(255),@nZuweisungstyp tinyint," +
             " @nZahlungstyp tinyint,@cZuweisungsinfo nvarchar(1000),@nZuweisungswertung int,@kZahlung int," +
             " @kZahlungsabgleichUmsatz int,@kRechnung int,@kBestellung int,@kGutschrift int,@kEingangsrechnung int," +
@@ -944,7 +944,7 @@ namespace GarbeNia.Services.SQLConnection
 
         public static string UpdateExterneOrderNumber(int kAuftrag, string cExternOrderNumber, DateTime externDate)
         {
-            return " DECLARE @date DATETIME SET @date = CONVERT(DATETIME, '" + externDate.ToString() + "', 104) UPDATE Verkauf.tAuftrag SET cExterneAuftragsnummer ='" + EscapeSqlString(cExternOrderNumber) + "' , dExternesErstelldatum = @date WHERE kAuftrag = '" + kAuftrag.ToString() + "'";
+            return " DECLARE @date DATETIME SET @date = CONVERT(DATETIME, '" + externDate.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture) + "', 104) UPDATE Verkauf.tAuftrag SET cExterneAuftragsnummer ='" + EscapeSqlString(cExternOrderNumber) + "' , dExternesErstelldatum = @date WHERE kAuftrag = '" + kAuftrag.ToString() + "'";
         }
 
 
