@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using GarbeNia.Models;
 using GarbeNia.Services;
@@ -94,17 +93,8 @@ namespace GarbeNia.Tests
         [Fact]
         public void Logwrite_SchreibtAuchUnterFremderKulturInDieTagesdatei()
         {
-            CultureInfo kultur = CultureInfo.CurrentCulture;
-            try
-            {
-                CultureInfo.CurrentCulture = new CultureInfo("en-US");
-                Logwrite.Debug("Eintrag unter en-US");
-                Assert.Contains("Eintrag unter en-US", File.ReadAllText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy") + ".txt")));
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = kultur;
-            }
+            TestUmgebung.UnterKultur("en-US", () => Logwrite.Debug("Eintrag unter en-US"));
+            Assert.Contains("Eintrag unter en-US", File.ReadAllText(Path.Combine(Logwrite.Pfad, DateTime.Now.ToString("dd.MM.yyyy") + ".txt")));
         }
 
         [Fact]

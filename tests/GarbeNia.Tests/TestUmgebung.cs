@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -71,6 +72,21 @@ namespace GarbeNia.Tests
                 Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
             }
             return output.ToString();
+        }
+
+        // Aktion unter einer anderen Kultur ausführen
+        public static void UnterKultur(string name, Action action)
+        {
+            CultureInfo kultur = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = kultur;
+            }
         }
 
         public static int FreierPort()

@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Globalization;
-using System.Linq;
 using System.Text.RegularExpressions;
 using GarbeNia.Models;
 using GarbeNia.Services.ProfileService;
@@ -106,16 +104,9 @@ namespace GarbeNia.Tests
             }
 
             // Änderungsdatum unabhängig von der Kultur des Rechners
-            CultureInfo kultur = CultureInfo.CurrentCulture;
-            try
-            {
-                CultureInfo.CurrentCulture = new CultureInfo("en-US");
-                Assert.Matches(@"dMod = '\d{4}-\d{2}-\d{2}T\d{2}:\d{2}:\d{2}'", SQLCommand.UpdateArtikel(1, "Y"));
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = kultur;
-            }
+            string update = null;
+            TestUmgebung.UnterKultur("en-US", () => update = SQLCommand.UpdateArtikel(1, "Y"));
+            Assert.Matches(@"dMod = '\d{4}-\d{2}-\d{2}T\d{2}:\d{2}:\d{2}'", update);
         }
 
         [Theory]
