@@ -594,10 +594,10 @@ namespace GarbeNia
                     // Wenn Statuscode erfolgreich ist, lies das Byte-Array:
                     if (response.IsSuccessStatusCode)
                     {
-                        byte[] v;
+                        byte[] labelBytes;
                         try
                         {
-                            v = await response.Content.ReadAsByteArrayAsync();
+                            labelBytes = await response.Content.ReadAsByteArrayAsync();
                         }
                         catch (Exception ex)
                         {
@@ -620,7 +620,7 @@ namespace GarbeNia
                         {
                             using (var fs = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                             {
-                                await fs.WriteAsync(v, 0, v.Length);
+                                await fs.WriteAsync(labelBytes, 0, labelBytes.Length);
                             }
                         }
                         catch (Exception ex)
@@ -1020,14 +1020,14 @@ namespace GarbeNia
         /// <summary>
         /// Eine zweite, etwas manuellere Prüfung dieser Komponente
         /// </summary>
-        /// <param name="canditate"></param>
+        /// <param name="candidate"></param>
         /// <returns></returns>
-        private static bool IsGermanZipcode(string canditate)
+        private static bool IsGermanZipcode(string candidate)
         {
             //Prüfen, ob 5 Zeichen, ob reine Ziffern
             var pattern = @"^\d{5}$";
             var regex = new Regex(pattern);
-            return regex.IsMatch(canditate.Trim());
+            return regex.IsMatch(candidate.Trim());
         }
     }
 }

@@ -341,7 +341,7 @@ namespace GarbeNia.Services.SQLConnection
             return "SELECT kHersteller, cName FROM tHersteller";
         }
 
-        public static string GetShiipingTypeList()
+        public static string GetShippingTypeList()
         {
             return "SELECT cName FROM tversandart WHERE cAktiv = 'Y'";
         }
