@@ -115,7 +115,7 @@ namespace GarbeNia
                 {
                     Thread uiThread = new Thread(() =>
                     {
-                        Application.Run(new Models.ErrorForm());
+                        Application.Run(new ErrorForm());
                     });
 
                     uiThread.SetApartmentState(ApartmentState.STA);
@@ -194,7 +194,7 @@ namespace GarbeNia
                 try
                 {
                     var configFile = Path.Combine(root, "GarbeNia.konfig.json");
-                    if (!System.IO.File.Exists(configFile))
+                    if (!File.Exists(configFile))
                     {
                         var printerObj = new SelectedPrinter<string>("Microsoft Print to PDF");
                         string newJson = JsonConvert.SerializeObject(printerObj, Formatting.Indented);
@@ -393,7 +393,7 @@ namespace GarbeNia
             }
 
             //hardcoded limitation für eine bestimmte Maschine
-            if (System.Environment.MachineName == "DESKTOP-EXAMPLE01")
+            if (Environment.MachineName == "DESKTOP-EXAMPLE01")
             {
                 printer = "Microsoft Print to PDF";
             }
@@ -405,7 +405,7 @@ namespace GarbeNia
                 Logwrite.Error("Keinen Drucker gefunden. Vorgang wird abgebrochen");
                 if(options != null)
                 {
-                    Logwrite.Debug($"UseWMSVersion: {options.UseWmsVersion.ToString()}");
+                    Logwrite.Debug($"UseWMSVersion: {options.UseWmsVersion}");
                     Logwrite.Debug($"Servername: {options.JtlServer}");
                     Logwrite.Debug($"Workstation: {options.JtlWorkstationName}");
                     Logwrite.Debug($"UserID: {options.JtlUserId}");
@@ -455,11 +455,9 @@ namespace GarbeNia
                 Console.WriteLine("Label wird generiert.");
 
                 var t = getAsync(info, options);
-                var done = WaitforResponseBody(t);
-                var dones = false;
-                if (done) dones = t.Result; else dones = false;
+                var done = WaitforResponseBody(t) && t.Result;
 
-                if (!dones)
+                if (!done)
                 {
                     string guiError = $"Für {options.PostCode} {options.Country} konnte kein Label erstellt werden.";
                     Console.WriteLine("getAsync war nicht erfolgreich.");
@@ -479,7 +477,7 @@ namespace GarbeNia
                 {
                     Console.WriteLine("Fehler beim Drucken.");
                     string guiError = $"Für {options.PostCode} {options.Country} konnte das Label nicht gedruckt werden.";
-                    Logwrite.Error("Fehler beim Drucken: " + ex?.ToString());
+                    Logwrite.Error("Fehler beim Drucken: " + ex);
                     ReportErrorAndMaybeShowWindow(guiError);
                     return;
                 }
@@ -495,7 +493,7 @@ namespace GarbeNia
                     Console.WriteLine("Vorgang abgeschlossen.");
                 }
             }
-            catch (Exception? ex)
+            catch (Exception ex)
             {
                 string guiError = $"Für {options.PostCode} {options.Country} ist ein unerwarteter Fehler aufgetreten: {ex.Message}";
                 Logwrite.Error(ex);
@@ -526,9 +524,9 @@ namespace GarbeNia
             }
 
             //für den Output
-            Logwrite.Debug($"OS: {Environment.OSVersion?.ToString()}");
+            Logwrite.Debug($"OS: {Environment.OSVersion}");
             Logwrite.Debug($"User: {Environment.UserName}");
-            Logwrite.Debug($"64-Bit-OS: {Environment.Is64BitOperatingSystem.ToString()}");
+            Logwrite.Debug($"64-Bit-OS: {Environment.Is64BitOperatingSystem}");
             Logwrite.Debug($"Machine Name: {Environment.MachineName}");
             Logwrite.Debug($"Current Directory: {Environment.CurrentDirectory}");
             Logwrite.Debug($"Zeichencodierung: {Console.OutputEncoding.WebName}");
@@ -547,7 +545,7 @@ namespace GarbeNia
             {
                 using (HttpClient httpClient = new HttpClient())
                 //Erstelle HttpRequestMessage und POST Request
-                using (HttpRequestMessage request = new(new HttpMethod(method: "POST"), requestUri: Environment.GetEnvironmentVariable("BRASADEX_API_URL") ?? @"https://api.brasadex.com/v1/getLabel"))
+                using (HttpRequestMessage request = new(HttpMethod.Post, requestUri: Environment.GetEnvironmentVariable("BRASADEX_API_URL") ?? @"https://api.brasadex.com/v1/getLabel"))
                 {
                     //API-Key initialisieren
                     if (string.IsNullOrEmpty(options.ApiKey))
@@ -587,7 +585,7 @@ namespace GarbeNia
                     }
                     catch (Exception ex)
                     {
-                        Logwrite.Error($"Fehler bei der HTTP-Anfrage: {ex.ToString()}");
+                        Logwrite.Error($"Fehler bei der HTTP-Anfrage: {ex}");
                         return false;
                     }
 
@@ -601,7 +599,7 @@ namespace GarbeNia
                         }
                         catch (Exception ex)
                         {
-                            Logwrite.Error($"Fehler beim Lesen der HTTP-Antwort: {ex.ToString()}");
+                            Logwrite.Error($"Fehler beim Lesen der HTTP-Antwort: {ex}");
                             return false;
                         }
 
@@ -673,7 +671,7 @@ namespace GarbeNia
         {
             try
             {
-                var timeout = System.TimeSpan.FromMinutes(3);
+                var timeout = TimeSpan.FromMinutes(3);
                 var start = DateTime.Now;
 
                 while (!VerifyTask.IsCompleted)
@@ -790,7 +788,7 @@ namespace GarbeNia
             Stopwatch stopwatch = Stopwatch.StartNew();
             while (stopwatch.Elapsed < tooLongInMilliseconds)
             {
-                if (System.IO.File.Exists(pdfFilePath))
+                if (File.Exists(pdfFilePath))
                 {
                     return true;
                 }
@@ -813,13 +811,13 @@ namespace GarbeNia
         {
             try
             {
-                if (!System.IO.File.Exists(invoiceFilePath))
+                if (!File.Exists(invoiceFilePath))
                 {
                     Logwrite.Error($"Rechnungsdatei existiert nicht: {invoiceFilePath}");
                     throw new FileNotFoundException($"Rechnungsdatei existiert nicht: {invoiceFilePath}");
                 }
 
-                if (!System.IO.File.Exists(labelFilePath))
+                if (!File.Exists(labelFilePath))
                 {
                     Logwrite.Error($"BrasaDexLabel existiert nicht: {labelFilePath}");
                     return;

@@ -130,7 +130,7 @@ namespace GarbeNia.Services.SQLConnection
 
                         }
                         var intEnde = 15;
-                        if (strCommand.Length < 15)
+                        if (strCommand.Length < intEnde)
                         {
                             intEnde = strCommand.Length - 1;
                         }
@@ -183,7 +183,7 @@ namespace GarbeNia.Services.SQLConnection
 
                         }
                         var intEnde = 15;
-                        if (procedureName.Length < 15)
+                        if (procedureName.Length < intEnde)
                         {
                             intEnde = procedureName.Length - 1;
                         }
@@ -282,7 +282,7 @@ namespace GarbeNia.Services.SQLConnection
 
                         }
                         var intEnde = 15;
-                        if (strCommand.Length < 15)
+                        if (strCommand.Length < intEnde)
                         {
                             intEnde = strCommand.Length - 1;
                         }

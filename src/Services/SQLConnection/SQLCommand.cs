@@ -19,51 +19,44 @@ namespace GarbeNia.Services.SQLConnection
 
         public static string GetWawiVersion()
         {
-            return $"SELECT cVersion AS Version FROM tversion";
+            return "SELECT cVersion AS Version FROM tversion";
 
         }
 
         public static string GetLagerPlatzListe()
         {
-            string query = @"SELECT kWarenLagerPlatz, cName FROM tWarenLagerPlatz";
-            return query;
+            return @"SELECT kWarenLagerPlatz, cName FROM tWarenLagerPlatz";
         }
 
         public static string GetShopList()
         {
-            string query = @"SELECT kShop, cName FROM tShop";
-            return query;
+            return @"SELECT kShop, cName FROM tShop";
         }
 
         public static string GetSteuersatz(int Steuerklasse)
         {
-            string query = $@"SELECT fSteuersatz FROM tSteuersatz WHERE kSteuerklasse = {Steuerklasse}";
-            return query;
+            return $@"SELECT fSteuersatz FROM tSteuersatz WHERE kSteuerklasse = {Steuerklasse}";
         }
 
         public static string GetCategorieList()
         {
-            string query = $@" SELECT kat.kKategorie AS kKategorie,    kat.kOberKategorie AS kOberkategorie,  katSp.cName  FROM tkategorie kat  JOIN tKategorieSprache katSp ON katSp.kKategorie = kat.kKategorie WHERE katSp.kSprache = 1 AND kat.cAktiv ='Y' ";
-            return query;
+            return @" SELECT kat.kKategorie AS kKategorie,    kat.kOberKategorie AS kOberkategorie,  katSp.cName  FROM tkategorie kat  JOIN tKategorieSprache katSp ON katSp.kKategorie = kat.kKategorie WHERE katSp.kSprache = 1 AND kat.cAktiv ='Y' ";
         }
 
         public static string UpdateArtikel(int kArtikel, string cLagerAktiv, string cTopArtikel = "N", int? kDefinition = null)
         {
-            DateTime now = DateTime.Now;
-
             string definition = kDefinition.HasValue ? kDefinition.ToString() : "NULL";
 
 
 
 
 
-            return $@"UPDATE [dbo].[tArtikel] SET cLagerAktiv = N'{EscapeSqlString(cLagerAktiv)}', cTopArtikel = N'{EscapeSqlString(cTopArtikel)}', kDefinition = {definition}, dMod = '{now:s}' WHERE kArtikel = {kArtikel};";
+            return $@"UPDATE [dbo].[tArtikel] SET cLagerAktiv = N'{EscapeSqlString(cLagerAktiv)}', cTopArtikel = N'{EscapeSqlString(cTopArtikel)}', kDefinition = {definition}, dMod = '{DateTime.Now:s}' WHERE kArtikel = {kArtikel};";
         }
 
         public static string GetAuftrag(string Auftragsnummer)
         {
-            string query = @" SELECT   cAuftragsnummer AS Auftragsnummer,  cLieferadresseFirma AS Firma,  cLieferadresseTitel AS Titel,  cLieferadresseAnrede AS Anrede,  cLieferadresseVorname AS Vorname,  cLieferadresseNachname AS Nachname,  cLieferadresseStrasse AS Strasse,  cLieferadresseOrt AS Ort,  cLieferadressePlz AS PLZ,  cLieferadresseLandIso AS ISO,  cLieferadresseTelefon AS Telefon,  cLieferadresseMail AS Mail,  fAuftragswertBrutto AS BetragBrutto,  cVersandartname AS Versandart  FROM Verkauf.lvAuftragsverwaltung  WHERE cAuftragsnummer ='" + EscapeSqlString(Auftragsnummer) + "' ";
-            return query;
+            return @" SELECT   cAuftragsnummer AS Auftragsnummer,  cLieferadresseFirma AS Firma,  cLieferadresseTitel AS Titel,  cLieferadresseAnrede AS Anrede,  cLieferadresseVorname AS Vorname,  cLieferadresseNachname AS Nachname,  cLieferadresseStrasse AS Strasse,  cLieferadresseOrt AS Ort,  cLieferadressePlz AS PLZ,  cLieferadresseLandIso AS ISO,  cLieferadresseTelefon AS Telefon,  cLieferadresseMail AS Mail,  fAuftragswertBrutto AS BetragBrutto,  cVersandartname AS Versandart  FROM Verkauf.lvAuftragsverwaltung  WHERE cAuftragsnummer ='" + EscapeSqlString(Auftragsnummer) + "' ";
         }
 
         public static string GetAuftragsKey(string cAuftragsnummer)
@@ -362,7 +355,7 @@ namespace GarbeNia.Services.SQLConnection
 
         public static string GetEbayStores()
         {
-            return $"SELECT * FROM dbo.ebay_data_store";
+            return "SELECT * FROM dbo.ebay_data_store";
 
         }
 
